@@ -52,8 +52,10 @@ public class BackendTests : IDisposable
         return saida;
     }
 
-    static void Falha(string inicio, string saida, int codigo)
+    static void Falha(string inicio, string entrada, string programa, params string[] args)
     {
+        int codigo;
+        string saida = Rodar(entrada, out codigo, programa, args);
         Assert.StartsWith("{\"ok\":false,\"erro\":\"" + inicio, saida);
         Assert.Equal(1, codigo);
     }
@@ -129,36 +131,32 @@ public class BackendTests : IDisposable
     [Fact]
     public void Argumentos_errados()
     {
-        int codigo;
-        Falha("uso: quavono-fdb", Rodar("", out codigo, exe, "meta"), codigo);
-        Falha("comando desconhecido\"}", Rodar("", out codigo, exe, "apagar", Banco(""), "fb3"), codigo);
+        Falha("uso: quavono-fdb", "", exe, "meta");
+        Falha("comando desconhecido\"}", "", exe, "apagar", Banco(""), "fb3");
     }
 
     [Fact]
     public void Criar_falha_em_arquivo_existente_e_desfaz_ate_o_ultimo_commit()
     {
-        int codigo;
         string arquivo = Path.Combine(pasta, "erro.fdb");
-        Falha("Linha 4: ", Rodar("CREATE TABLE T (ID INTEGER)\nCOMMIT\nINSERT INTO T VALUES (1)\nINSERT INTO T VALUES (\n",
-            out codigo, exe, "criar", arquivo, "fb3"), codigo);
+        Falha("Linha 4: ", "CREATE TABLE T (ID INTEGER)\nCOMMIT\nINSERT INTO T VALUES (1)\nINSERT INTO T VALUES (\n",
+            exe, "criar", arquivo, "fb3");
         Assert.Equal("{\"ok\":true,\"colunas\":[\"ID\"],\"linhas\":[]}", Rodar("SELECT ID FROM T", "sql", arquivo, "fb3"));
-        Falha("O arquivo já existe.\"}", Rodar("", out codigo, exe, "criar", arquivo, "fb3"), codigo);
+        Falha("O arquivo já existe.\"}", "", exe, "criar", arquivo, "fb3");
     }
 
     [Fact]
     public void Sql_com_consulta_invalida()
     {
-        int codigo;
-        Falha("Consulta inválida: ", Rodar("SELEC 1 FROM RDB$DATABASE", out codigo, exe, "sql", Banco(""), "fb3"), codigo);
+        Falha("Consulta inválida: ", "SELEC 1 FROM RDB$DATABASE", exe, "sql", Banco(""), "fb3");
     }
 
     [Fact]
     public void Sem_pastas_de_motor()
     {
-        int codigo;
         string origem = Path.GetDirectoryName(exe);
         foreach (string nome in new string[] { "Backend.exe", "Backend.exe.config", "libkernel32.so" })
             File.Copy(Path.Combine(origem, nome), Path.Combine(pasta, nome));
-        Falha("Componente do Firebird não encontrado (fb25).", Rodar("", out codigo, Path.Combine(pasta, "Backend.exe"), "meta", "x.fdb"), codigo);
+        Falha("Componente do Firebird não encontrado (fb25).", "", Path.Combine(pasta, "Backend.exe"), "meta", "x.fdb");
     }
 }
