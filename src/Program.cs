@@ -119,11 +119,13 @@ internal static class QuavonoFdb
 
     /// <summary>
     /// Holding every block here keeps descriptors and column buffers alive while the client library
-    /// keeps writing into them on later calls such as fetch.
+    /// keeps writing into them on later calls such as fetch; Consulta frees its own blocks when it
+    /// drops its statement.
     /// </summary>
     static readonly List<IntPtr> memoria = new List<IntPtr>();
 
-    // Memoria nao gerenciada zerada; fica guardada na lista ate o fim do processo.
+    // Memoria nao gerenciada zerada; fica guardada na lista ate o fim do processo
+    // (a de Consulta, ate a instrucao ser liberada).
     static IntPtr Alocar(int tam)
     {
         IntPtr p = Marshal.AllocHGlobal(tam);
@@ -411,139 +413,150 @@ internal static class QuavonoFdb
         isc_dsql_allocate_statement(st, ref db, ref stmt);
         Ok("Erro interno");
 
-        // A one-slot descriptor is enough for the prepare, which fills it and reports the real
-        // column count.
-        IntPtr da = NovoDa(1);
-        byte[] q = texto.GetBytes(sql);
-        // Dialect 3 is tried first.
-        isc_dsql_prepare(st, ref tr, ref stmt, (ushort)q.Length, q, 3, da);
-        if (Falhou())
+        // Blocks allocated from here on belong to this statement and are released with it.
+        int inicio = memoria.Count;
+        try
         {
-            // falhou no dialeto 3: tenta no dialeto 1; o erro relatado e o do dialeto 3
-            string primeiro = Erro();
-            // Cleared so the retry in dialect 1 is judged only on its own status.
-            Array.Clear(st, 0, st.Length);
-            isc_dsql_prepare(st, ref tr, ref stmt, (ushort)q.Length, q, 1, da);
-            if (Falhou()) throw new Exception("Consulta inválida: " + primeiro);
-        }
+            // A one-slot descriptor is enough for the prepare, which fills it and reports the real
+            // column count.
+            IntPtr da = NovoDa(1);
+            byte[] q = texto.GetBytes(sql);
+            // Dialect 3 is tried first.
+            isc_dsql_prepare(st, ref tr, ref stmt, (ushort)q.Length, q, 3, da);
+            if (Falhou())
+            {
+                // falhou no dialeto 3: tenta no dialeto 1; o erro relatado e o do dialeto 3
+                string primeiro = Erro();
+                // Cleared so the retry in dialect 1 is judged only on its own status.
+                Array.Clear(st, 0, st.Length);
+                isc_dsql_prepare(st, ref tr, ref stmt, (ushort)q.Length, q, 1, da);
+                if (Falhou()) throw new Exception("Consulta inválida: " + primeiro);
+            }
 
-        int n = Marshal.ReadInt16(da, 18);               // sqld
-        // With zero or one column, the descriptor from the prepare already holds everything; with
-        // more, a larger one is described again.
-        if (n > 1)
-        {
-            da = NovoDa(n);
-            isc_dsql_describe(st, ref stmt, 1, da);
-            Ok("Erro interno (describe)");
-        }
-        short[] tipos = new short[n], escalas = new short[n], subtipos = new short[n], tams = new short[n];
-        IntPtr[] dado = new IntPtr[n], nulo = new IntPtr[n];
-        for (int i = 0; i < n; i++)
-        {
-            IntPtr v = Var(da, i);
-            tipos[i] = Marshal.ReadInt16(v, 0);
-            escalas[i] = Marshal.ReadInt16(v, 2);
-            subtipos[i] = Marshal.ReadInt16(v, 4);
-            tams[i] = Marshal.ReadInt16(v, 6);
-            // Clears the nullable bit so the type can be compared with the constants.
-            int t = tipos[i] & ~1;
-            // Size is the declared length, plus 2 for the VARYING length prefix, at least 8, plus
-            // 8 spare: a 10-byte VARCHAR gets 10 + 2 + 8 = 20 bytes.
-            dado[i] = Alocar(Math.Max(tams[i] + (t == SQL_VARYING ? 2 : 0), 8) + 8);  // + folga
-            nulo[i] = Alocar(8);
-            // Each SQLVAR gets its data pointer at offset 8 and its null indicator pointer at 16;
-            // every fetch writes the row into these buffers.
-            Marshal.WriteIntPtr(v, 8, dado[i]);
-            Marshal.WriteIntPtr(v, 16, nulo[i]);
-
-            // The column name's length is at offset 126 and its bytes start at 128; at most 32
-            // bytes are read.
-            short nlen = Marshal.ReadInt16(v, 126);
-            byte[] nb = new byte[Math.Max(0, Math.Min((int)nlen, 32))];
-            for (int k = 0; k < nb.Length; k++) nb[k] = Marshal.ReadByte(v, 128 + k);
-            nomes.Add(texto.GetString(nb).Trim());
-        }
-
-        isc_dsql_execute(st, ref tr, ref stmt, 1, IntPtr.Zero);
-        Ok("Erro ao consultar");
-
-        // A limit of 0 or less reads every row; Abrir passes 1.
-        while (maximo <= 0 || linhas.Count < maximo)
-        {
-            // 100 means no more rows; any other failure is thrown by Ok.
-            long f = (long)isc_dsql_fetch(st, ref stmt, 1, da);
-            if (f == 100) break;
-            Ok("Erro ao ler");
-
-            string[] linha = new string[n];
+            int n = Marshal.ReadInt16(da, 18);               // sqld
+            // With zero or one column, the descriptor from the prepare already holds everything; with
+            // more, a larger one is described again.
+            if (n > 1)
+            {
+                da = NovoDa(n);
+                isc_dsql_describe(st, ref stmt, 1, da);
+                Ok("Erro interno (describe)");
+            }
+            short[] tipos = new short[n], escalas = new short[n], subtipos = new short[n], tams = new short[n];
+            IntPtr[] dado = new IntPtr[n], nulo = new IntPtr[n];
             for (int i = 0; i < n; i++)
             {
-                // The indicator is read only for nullable columns; -1 means NULL.
-                if ((tipos[i] & 1) == 1 && Marshal.ReadInt16((IntPtr)nulo[i]) == -1)
-                {
-                    linha[i] = null; continue;
-                }
+                IntPtr v = Var(da, i);
+                tipos[i] = Marshal.ReadInt16(v, 0);
+                escalas[i] = Marshal.ReadInt16(v, 2);
+                subtipos[i] = Marshal.ReadInt16(v, 4);
+                tams[i] = Marshal.ReadInt16(v, 6);
+                // Clears the nullable bit so the type can be compared with the constants.
                 int t = tipos[i] & ~1;
-                IntPtr d = dado[i];
-                switch (t)
-                {
-                    case SQL_LONG: linha[i] = Numero(Marshal.ReadInt32(d), escalas[i]); break;
-                    case SQL_SHORT: linha[i] = Numero(Marshal.ReadInt16(d), escalas[i]); break;
-                    case SQL_INT64: linha[i] = Numero(Marshal.ReadInt64(d), escalas[i]); break;
-                    // "R" gives a string that parses back to the same double.
-                    case SQL_DOUBLE: case SQL_D_FLOAT: linha[i] = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(d)).ToString("R", CultureInfo.InvariantCulture); break;
-                    case SQL_FLOAT:
-                        byte[] f4 = new byte[4];
-                        Marshal.Copy(d, f4, 0, 4);
-                        // Widened to double only for formatting; "G7" keeps the precision of a
-                        // single.
-                        linha[i] = ((double)BitConverter.ToSingle(f4, 0)).ToString("G7", CultureInfo.InvariantCulture);
-                        break;
-                    case SQL_DATE: linha[i] = new DateTime(1858, 11, 17).AddDays(Marshal.ReadInt32(d)).ToString("yyyy-MM-dd"); break;
-                    // Each unit becomes 1000 ticks of 100 ns, one ten-thousandth of a second:
-                    // 360000000 gives 10:00:00. Fractions of a second are dropped by the format.
-                    case SQL_TIME: linha[i] = new DateTime(1858, 11, 17).AddTicks((uint)Marshal.ReadInt32(d) * 1000L).ToString("HH:mm:ss"); break;
-                    case SQL_TIMESTAMP:
-                        // Day count in the first 4 bytes, time of day in the next 4, in the same
-                        // units as TIME.
-                        DateTime dd = new DateTime(1858, 11, 17).AddDays(Marshal.ReadInt32(d)).AddTicks((uint)Marshal.ReadInt32(d + 4) * 1000L);
-                        linha[i] = dd.ToString("yyyy-MM-dd HH:mm:ss"); break;
-                    case SQL_TEXT:
-                        byte[] tb = new byte[tams[i]];
-                        Marshal.Copy(d, tb, 0, tb.Length);
-                        // CHAR values arrive padded to the declared byte length, so trailing
-                        // spaces and NULs are removed.
-                        linha[i] = texto.GetString(tb).TrimEnd(' ', '\0'); break;
-                    case SQL_VARYING:
-                        // os dois primeiros bytes trazem o tamanho do texto
-                        int vl = (ushort)Marshal.ReadInt16(d);
-                        byte[] vb = new byte[vl];
-                        Marshal.Copy(d + 2, vb, 0, vl);
-                        linha[i] = texto.GetString(vb); break;
-                    // Only subtype 1 blobs are read as text; other blobs come back as null.
-                    case SQL_BLOB: linha[i] = subtipos[i] == 1 ? Blob(d) : null; break;
-                    case SQL_BOOLEAN: linha[i] = Marshal.ReadByte(d) != 0 ? "TRUE" : "FALSE"; break;
-                    case SQL_INT128:
-                        // inteiro de 16 bytes; com escala negativa vira decimal
-                        byte[] b16 = new byte[16];
-                        Marshal.Copy(d, b16, 0, 16);
-                        // BigInteger reads the 16 bytes as a little-endian two's complement value.
-                        BigInteger inteiro = new BigInteger(b16);
-                        // 12345 with scale -2 gives 123.45; a value beyond the decimal range
-                        // throws, and the caller reports that as an error.
-                        linha[i] = escalas[i] < 0
-                            ? ((decimal)inteiro / (decimal)BigInteger.Pow(10, -escalas[i])).ToString(CultureInfo.InvariantCulture)
-                            : inteiro.ToString();
-                        break;
-                    // Unlisted types are returned as null rather than failing the query.
-                    default: linha[i] = null; break;
-                }
+                // Size is the declared length, plus 2 for the VARYING length prefix, at least 8, plus
+                // 8 spare: a 10-byte VARCHAR gets 10 + 2 + 8 = 20 bytes.
+                dado[i] = Alocar(Math.Max(tams[i] + (t == SQL_VARYING ? 2 : 0), 8) + 8);  // + folga
+                nulo[i] = Alocar(8);
+                // Each SQLVAR gets its data pointer at offset 8 and its null indicator pointer at 16;
+                // every fetch writes the row into these buffers.
+                Marshal.WriteIntPtr(v, 8, dado[i]);
+                Marshal.WriteIntPtr(v, 16, nulo[i]);
+
+                // The column name's length is at offset 126 and its bytes start at 128; at most 32
+                // bytes are read.
+                short nlen = Marshal.ReadInt16(v, 126);
+                byte[] nb = new byte[Math.Max(0, Math.Min((int)nlen, 32))];
+                for (int k = 0; k < nb.Length; k++) nb[k] = Marshal.ReadByte(v, 128 + k);
+                nomes.Add(texto.GetString(nb).Trim());
             }
-            linhas.Add(linha);
+
+            isc_dsql_execute(st, ref tr, ref stmt, 1, IntPtr.Zero);
+            Ok("Erro ao consultar");
+
+            // A limit of 0 or less reads every row; Abrir passes 1.
+            while (maximo <= 0 || linhas.Count < maximo)
+            {
+                // 100 means no more rows; any other failure is thrown by Ok.
+                long f = (long)isc_dsql_fetch(st, ref stmt, 1, da);
+                if (f == 100) break;
+                Ok("Erro ao ler");
+
+                string[] linha = new string[n];
+                for (int i = 0; i < n; i++)
+                {
+                    // The indicator is read only for nullable columns; -1 means NULL.
+                    if ((tipos[i] & 1) == 1 && Marshal.ReadInt16((IntPtr)nulo[i]) == -1)
+                    {
+                        linha[i] = null; continue;
+                    }
+                    int t = tipos[i] & ~1;
+                    IntPtr d = dado[i];
+                    switch (t)
+                    {
+                        case SQL_LONG: linha[i] = Numero(Marshal.ReadInt32(d), escalas[i]); break;
+                        case SQL_SHORT: linha[i] = Numero(Marshal.ReadInt16(d), escalas[i]); break;
+                        case SQL_INT64: linha[i] = Numero(Marshal.ReadInt64(d), escalas[i]); break;
+                        // "R" gives a string that parses back to the same double.
+                        case SQL_DOUBLE: case SQL_D_FLOAT: linha[i] = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(d)).ToString("R", CultureInfo.InvariantCulture); break;
+                        case SQL_FLOAT:
+                            byte[] f4 = new byte[4];
+                            Marshal.Copy(d, f4, 0, 4);
+                            // Widened to double only for formatting; "G7" keeps the precision of a
+                            // single.
+                            linha[i] = ((double)BitConverter.ToSingle(f4, 0)).ToString("G7", CultureInfo.InvariantCulture);
+                            break;
+                        case SQL_DATE: linha[i] = new DateTime(1858, 11, 17).AddDays(Marshal.ReadInt32(d)).ToString("yyyy-MM-dd"); break;
+                        // Each unit becomes 1000 ticks of 100 ns, one ten-thousandth of a second:
+                        // 360000000 gives 10:00:00. Fractions of a second are dropped by the format.
+                        case SQL_TIME: linha[i] = new DateTime(1858, 11, 17).AddTicks((uint)Marshal.ReadInt32(d) * 1000L).ToString("HH:mm:ss"); break;
+                        case SQL_TIMESTAMP:
+                            // Day count in the first 4 bytes, time of day in the next 4, in the same
+                            // units as TIME.
+                            DateTime dd = new DateTime(1858, 11, 17).AddDays(Marshal.ReadInt32(d)).AddTicks((uint)Marshal.ReadInt32(d + 4) * 1000L);
+                            linha[i] = dd.ToString("yyyy-MM-dd HH:mm:ss"); break;
+                        case SQL_TEXT:
+                            byte[] tb = new byte[tams[i]];
+                            Marshal.Copy(d, tb, 0, tb.Length);
+                            // CHAR values arrive padded to the declared byte length, so trailing
+                            // spaces and NULs are removed.
+                            linha[i] = texto.GetString(tb).TrimEnd(' ', '\0'); break;
+                        case SQL_VARYING:
+                            // os dois primeiros bytes trazem o tamanho do texto
+                            int vl = (ushort)Marshal.ReadInt16(d);
+                            byte[] vb = new byte[vl];
+                            Marshal.Copy(d + 2, vb, 0, vl);
+                            linha[i] = texto.GetString(vb); break;
+                        // Only subtype 1 blobs are read as text; other blobs come back as null.
+                        case SQL_BLOB: linha[i] = subtipos[i] == 1 ? Blob(d) : null; break;
+                        case SQL_BOOLEAN: linha[i] = Marshal.ReadByte(d) != 0 ? "TRUE" : "FALSE"; break;
+                        case SQL_INT128:
+                            // inteiro de 16 bytes; com escala negativa vira decimal
+                            byte[] b16 = new byte[16];
+                            Marshal.Copy(d, b16, 0, 16);
+                            // BigInteger reads the 16 bytes as a little-endian two's complement value.
+                            BigInteger inteiro = new BigInteger(b16);
+                            // 12345 with scale -2 gives 123.45; a value beyond the decimal range
+                            // throws, and the caller reports that as an error.
+                            linha[i] = escalas[i] < 0
+                                ? ((decimal)inteiro / (decimal)BigInteger.Pow(10, -escalas[i])).ToString(CultureInfo.InvariantCulture)
+                                : inteiro.ToString();
+                            break;
+                        // Unlisted types are returned as null rather than failing the query.
+                        default: linha[i] = null; break;
+                    }
+                }
+                linhas.Add(linha);
+            }
         }
-        // Drops the statement so the handle isn't left open across requests in server mode.
-        isc_dsql_free_statement(st, ref stmt, 2);        // DSQL_drop
-        Array.Clear(st, 0, st.Length);                   // status_vector limpo para a proxima chamada
+        finally
+        {
+            // Drops the statement, on success or failure, so the handle isn't left open across
+            // requests in server mode; its descriptor and column buffers are freed with it.
+            isc_dsql_free_statement(st, ref stmt, 2);        // DSQL_drop
+            Array.Clear(st, 0, st.Length);                   // status_vector limpo para a proxima chamada
+            for (int i = inicio; i < memoria.Count; i++) Marshal.FreeHGlobal(memoria[i]);
+            memoria.RemoveRange(inicio, memoria.Count - inicio);
+        }
     }
 
     /// <summary>
