@@ -226,9 +226,9 @@ internal static class QuavonoFdb
         isc_attach_database(st, (short)nome.Length, nome, ref db, (short)dpb.Count, dpb.ToArray());
         Ok("Não foi possível abrir o banco");
 
-        byte[] teb = { 3, 8, 15, 17 };                   // isc_tpb_version3 read read_committed rec_version
-        IntPtr ptrTpb = Alocar(teb.Length);
-        Marshal.Copy(teb, 0, ptrTpb, teb.Length);
+        byte[] tpb = { 3, 8, 15, 17 };                   // isc_tpb_version3 read read_committed rec_version
+        IntPtr ptrTpb = Alocar(tpb.Length);
+        Marshal.Copy(tpb, 0, ptrTpb, tpb.Length);
         // The database handle is written as a 32-bit value into 8 zeroed bytes, and the TEB points
         // at it.
         IntPtr ptrHandle = Alocar(8);                    // handle do banco apontado pela teb
@@ -236,7 +236,7 @@ internal static class QuavonoFdb
         // TEB: pointer to the handle at offset 0, TPB length at 8, TPB pointer at 16.
         IntPtr ptrTeb = Alocar(DA_CAB);
         Marshal.WriteIntPtr(ptrTeb, 0, ptrHandle);
-        Marshal.WriteInt32(ptrTeb, 8, teb.Length);
+        Marshal.WriteInt32(ptrTeb, 8, tpb.Length);
         Marshal.WriteIntPtr(ptrTeb, 16, ptrTpb);
         // One TEB entry, so the transaction covers only this database.
         isc_start_multiple(st, ref tr, 1, ptrTeb);
@@ -246,14 +246,14 @@ internal static class QuavonoFdb
     // Transacao de leitura e escrita.
     static void IniciarEscrita()
     {
-        byte[] teb = { 3, 9, 2, 6 };                     // version3 write concurrency wait
-        IntPtr ptrTpb = Alocar(teb.Length);
-        Marshal.Copy(teb, 0, ptrTpb, teb.Length);
+        byte[] tpb = { 3, 9, 2, 6 };                     // version3 write concurrency wait
+        IntPtr ptrTpb = Alocar(tpb.Length);
+        Marshal.Copy(tpb, 0, ptrTpb, tpb.Length);
         IntPtr ptrHandle = Alocar(8);
         Marshal.WriteInt32(ptrHandle, (int)db);
         IntPtr ptrTeb = Alocar(DA_CAB);
         Marshal.WriteIntPtr(ptrTeb, 0, ptrHandle);
-        Marshal.WriteInt32(ptrTeb, 8, teb.Length);
+        Marshal.WriteInt32(ptrTeb, 8, tpb.Length);
         Marshal.WriteIntPtr(ptrTeb, 16, ptrTpb);
         // Set to zero because the start call expects an empty handle to fill.
         tr = 0;
