@@ -181,12 +181,12 @@ internal static class QuavonoFdb
         string charset = "";
         try
         {
-            List<string> a = new List<string>();
-            List<string[]> l = new List<string[]>();
+            List<string> nomes = new List<string>();
+            List<string[]> linhas = new List<string[]>();
             // A limit of 1 is enough, since the catalog table holds a single row.
-            Consulta("SELECT RDB$CHARACTER_SET_NAME FROM RDB$DATABASE", 1, a, l);
+            Consulta("SELECT RDB$CHARACTER_SET_NAME FROM RDB$DATABASE", 1, nomes, linhas);
             // The value is trimmed because the catalog column is fixed-length and may come padded.
-            if (l.Count > 0 && l[0][0] != null) charset = l[0][0].Trim().ToUpperInvariant();
+            if (linhas.Count > 0 && linhas[0][0] != null) charset = linhas[0][0].Trim().ToUpperInvariant();
         }
         catch (Exception) { }
         // Any other or unreadable charset keeps the WIN1252 connection.
