@@ -485,7 +485,7 @@ internal static class QuavonoFdb
                 for (int i = 0; i < n; i++)
                 {
                     // The indicator is read only for nullable columns; -1 means NULL.
-                    if ((tipos[i] & 1) == 1 && Marshal.ReadInt16((IntPtr)nulo[i]) == -1)
+                    if ((tipos[i] & 1) == 1 && Marshal.ReadInt16(nulo[i]) == -1)
                     {
                         linha[i] = null; continue;
                     }
